@@ -71,6 +71,27 @@ class GuiState
     RequestTimeWindow m_TimeWindow;
     #endregion
 
+    /// <summary>
+    /// Takes the parts whose state it shows and follows the main form's size and place.
+    /// </summary>
+    public GuiState(Form mainForm, NotifyIcon notifyIcon, ToolStripStatusLabel statusLabel,
+        ToolStripProgressBar statusProgressBar, RequestTimeWindow timeWindow, Icon normalIcon,
+        Icon dirtyIcon, Icon pendingCheckinIcon, Icon[] workingAnimationIcons)
+    {
+        m_MainForm = mainForm;
+        m_NotifyIcon = notifyIcon;
+        m_StatusLabel = statusLabel;
+        m_StatusProgressBar = statusProgressBar;
+        m_TimeWindow = timeWindow;
+        m_NormalIcon = normalIcon;
+        m_DirtyIcon = dirtyIcon;
+        m_PendingCheckinIcon = pendingCheckinIcon;
+        m_WorkingAnimationIcons = workingAnimationIcons;
+
+        m_MainForm.SizeChanged += new EventHandler(onMainFormSizeChanged);
+        m_MainForm.LocationChanged += new EventHandler(onMainFormLocationChanged);
+    }
+
     public void Init()
     {
         m_StatusLabel.Text = "Ready";
