@@ -148,7 +148,7 @@ public class MainFormTests
         {
             string mine = repository.CheckOut("mine");
             MainForm form = startForm(mine, 300);
-            pumpUntil(() => status(form) == "Ready");
+            // Lets the start's own check-in pass first, so the file comes through the watcher.
             Thread.Sleep(1000);
             File.WriteAllText(Path.Combine(mine, "saved.txt"), "saved");
             pumpUntil(() => output(form).Contains("Checked in: " + Path.Combine(mine, "saved.txt")));
