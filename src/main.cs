@@ -130,9 +130,12 @@ class DynamicTimer : System.Windows.Forms.Timer
                 m_OriginalInterval = 0;
                 m_IntervalMultiplyFactor = value;
             }
-            else if (m_OriginalInterval == 0)
+            else
             {
-                m_OriginalInterval = this.Interval;
+                if (m_OriginalInterval == 0)
+                {
+                    m_OriginalInterval = this.Interval;
+                }
                 m_IntervalMultiplyFactor = value;
             }
         }

@@ -175,6 +175,20 @@ public class MainFormTests
     }
 
     [Fact]
+    public void SyncTimer_GrowsByAFactorSetWhileItBacksOff()
+    {
+        using (DynamicTimer timer = new DynamicTimer { Interval = 10 })
+        {
+            timer.IntervalMultiplyFactor = 2;
+            timer.Enabled = true;
+            pumpUntil(() => timer.Interval == 20);
+            timer.IntervalMultiplyFactor = 3;
+            pumpUntil(() => timer.Interval != 20);
+            Assert.Equal(60, timer.Interval);
+        }
+    }
+
+    [Fact]
     public void OneTimeSync_UpdatesChecksInAndExits()
     {
         using (TestRepository repository = new TestRepository())
