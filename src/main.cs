@@ -20,16 +20,12 @@ class Program {
     }
 
     internal static void OnUnhandledException(System.Object sender, System.UnhandledExceptionEventArgs pArgs) {
-        System.Exception e = null;
-        e = (pArgs.ExceptionObject as System.Exception);
-        switch (e != null) {
-        case true:
+        System.Exception e = pArgs.ExceptionObject as System.Exception;
+        if (e != null) {
             LogUnhandledException(e.Message);
-            break;
-        case false:
+        } else {
             // A non-Exception object is thrown so there is no message; an empty one is logged.
             LogUnhandledException("");
-            break;
         }
     }
 
@@ -38,8 +34,7 @@ class Program {
         System.Windows.Forms.Application.EnableVisualStyles();
         System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
         SingleAppInstanceGuard.Create("SyncBoxCLR", "{A0D39473-699D-4f81-ACAF-BABEF6516E8F}");
-        switch (SingleAppInstanceGuard.IsTheOnlyInstance) {
-        case true:
+        if (SingleAppInstanceGuard.IsTheOnlyInstance) {
             System.Windows.Forms.Application.ThreadException += OnThreadException;
             // CatchException routes UI-thread exceptions to OnThreadException instead of the
             // AppDomain handler.
@@ -52,23 +47,17 @@ class Program {
             SyncBoxLog.Message(System.String.Format("{0} started ({1:D})", SyncBoxVersion.AppNameWithVersion, now));
             bool oneSync = false;
             bool reportAfterSync = false;
-            switch (args != null && args.Length > 0) {
-            case true:
+            if (args != null && args.Length > 0) {
                 // Switches are compared without regard to case and only the first argument is
                 // read; anything else gives a normal interactive run.
-                switch (System.String.Compare(args[0], "/onetimesync", true) == 0) {
-                case true:
+                if (System.String.Compare(args[0], "/onetimesync", true) == 0) {
                     oneSync = true;
                     reportAfterSync = false;
-                    break;
                 }
-                switch (System.String.Compare(args[0], "/OneTimeSyncWithReport", true) == 0) {
-                case true:
+                if (System.String.Compare(args[0], "/OneTimeSyncWithReport", true) == 0) {
                     oneSync = true;
                     reportAfterSync = true;
-                    break;
                 }
-                break;
             }
             var form1 = new SyncBoxCLR.MainForm(oneSync, reportAfterSync);
             form1.FormClosed += OnMainFormClosed;
@@ -76,7 +65,7 @@ class Program {
             // ExitThread.
             System.Windows.Forms.Application.Run();
             return 0;
-        default:
+        } else {
             System.Windows.Forms.MessageBox.Show(SyncBoxVersion.AppName + " is already running.", SyncBoxVersion.AppNameWithVersion, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Asterisk);
             // Exit code 1 tells callers a second copy was refused; 0 means a normal run.
             return 1;
