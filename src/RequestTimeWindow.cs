@@ -42,20 +42,18 @@ class RequestTimeWindow
         get { return m_RequestTimer.Enabled; }
     }
 
-    protected void raise_NewRequestAdded(object value0, EventArgs value1)
+    protected void OnNewRequestAdded(object sender, EventArgs e)
     {
-        EventHandler handler = null;
-        handler = NewRequestAdded;
+        EventHandler handler = NewRequestAdded;
         if (handler != null)
-            handler(value0, value1);
+            handler(sender, e);
     }
 
-    protected void raise_TimeWindowExpired(object value0, EventArgs value1)
+    protected void OnTimeWindowExpired(object sender, EventArgs e)
     {
-        EventHandler handler = null;
-        handler = TimeWindowExpired;
+        EventHandler handler = TimeWindowExpired;
         if (handler != null)
-            handler(value0, value1);
+            handler(sender, e);
     }
 
     public void AddRequest()
@@ -71,7 +69,7 @@ class RequestTimeWindow
         {
             m_RequestTimer.Enabled = true;
         }
-        raise_NewRequestAdded(this, EventArgs.Empty);
+        OnNewRequestAdded(this, EventArgs.Empty);
     }
 
     public void CancelAllRequests()
@@ -83,7 +81,7 @@ class RequestTimeWindow
     {
         // The event is raised before disabling, so handlers still see IsActive as true. It runs on
         // a thread-pool thread unless a SynchronizingObject is set.
-        raise_TimeWindowExpired(this, EventArgs.Empty);
+        OnTimeWindowExpired(this, EventArgs.Empty);
         CancelAllRequests();
     }
 }

@@ -158,13 +158,13 @@ class DynamicTimer : System.Windows.Forms.Timer
 
     public event EventHandler IntervalAutoChanged;
 
-    protected void raise_IntervalAutoChanged(object value0, EventArgs value1)
+    protected void OnIntervalAutoChanged(object sender, EventArgs e)
     {
         // Copying the delegate first keeps the null check and the call on the same list if a
         // handler unsubscribes in between.
         EventHandler copy = IntervalAutoChanged;
         if (copy != null)
-            copy(value0, value1);
+            copy(sender, e);
     }
 
     private void applyTimer(int newInterval)
@@ -181,7 +181,7 @@ class DynamicTimer : System.Windows.Forms.Timer
 
             // Raised only when the interval really changes, so a timer held at MaxInterval stops
             // raising it.
-            raise_IntervalAutoChanged(this, EventArgs.Empty);
+            OnIntervalAutoChanged(this, EventArgs.Empty);
         }
     }
 
