@@ -59,8 +59,8 @@ class Program {
                     reportAfterSync = true;
                 }
             }
-            var form1 = new SyncBoxCLR.MainForm(oneSync, reportAfterSync);
-            form1.FormClosed += OnMainFormClosed;
+            var mainForm = new SyncBoxCLR.MainForm(oneSync, reportAfterSync);
+            mainForm.FormClosed += OnMainFormClosed;
             // Run has no form argument, so the loop ends only when OnMainFormClosed calls
             // ExitThread.
             System.Windows.Forms.Application.Run();
@@ -169,14 +169,14 @@ class DynamicTimer : System.Windows.Forms.Timer
 
     private void applyTimer(int newInterval)
     {
-        int actualInter = Math.Min(MaxInterval, newInterval);
-        if (Interval != actualInter)
+        int actualInterval = Math.Min(MaxInterval, newInterval);
+        if (Interval != actualInterval)
         {
             // The interval is changed with the timer stopped and its earlier enabled state is
             // restored, so a disabled timer is not started by growth.
             bool wasEnabled = Enabled;
             Enabled = false;
-            Interval = actualInter;
+            Interval = actualInterval;
             Enabled = wasEnabled;
 
             // Raised only when the interval really changes, so a timer held at MaxInterval stops
