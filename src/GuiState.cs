@@ -258,8 +258,7 @@ class GuiState
                 // The maximized flag is cleared only in Normal state, so minimizing keeps the
                 // value from before.
                 m_IsMainFormMaximized = false;
-                Size size = new Size(m_MainForm.Width, m_MainForm.Height);
-                m_LastSeenNonMinimizedSize = size;
+                m_LastSeenNonMinimizedSize = new Size(m_MainForm.Width, m_MainForm.Height);
                 break;
             case FormWindowState.Minimized:
                 // Minimizing hides the window, leaving only the tray icon.
@@ -277,8 +276,7 @@ class GuiState
         // restorable normal one.
         if (m_MainForm.WindowState == FormWindowState.Normal)
         {
-            Point location = new Point(m_MainForm.Left, m_MainForm.Top);
-            m_LastSeenNonMinimizedPosition = location;
+            m_LastSeenNonMinimizedPosition = new Point(m_MainForm.Left, m_MainForm.Top);
         }
     }
 }

@@ -10,7 +10,7 @@ class SingleAppInstanceGuard
     //
     public static void Create(string appCodeName, string appSpecificGuid)
     {
-        bool createdNew = false;
+        bool createdNew;
         // Asks for initial ownership, so the mutex stays held while the reference lives;
         // createdNew is false when another process already made this name.
         m_SingleAppInstanceMutex = new Mutex(true, string.Format("{0}-{1}", appCodeName, appSpecificGuid), out createdNew);

@@ -42,9 +42,8 @@ class Program {
             System.AppDomain.CurrentDomain.UnhandledException += OnUnhandledException;
             System.Diagnostics.Debug.Listeners.Add(new System.Diagnostics.TextWriterTraceListener("SyncBoxLog.txt"));
             System.Diagnostics.Debug.AutoFlush = true;
-            System.DateTime now = System.DateTime.Now;
             SyncBoxLog.Message("======================================================================");
-            SyncBoxLog.Message(System.String.Format("{0} started ({1:D})", SyncBoxVersion.AppNameWithVersion, now));
+            SyncBoxLog.Message(System.String.Format("{0} started ({1:D})", SyncBoxVersion.AppNameWithVersion, System.DateTime.Now));
             bool oneSync = false;
             bool reportAfterSync = false;
             if (args != null && args.Length > 0) {
@@ -90,8 +89,7 @@ class SyncBoxLog
 {
     public static void Message(String logMessage)
     {
-        DateTime timestamp = System.DateTime.Now;
-        System.Diagnostics.Debug.WriteLine(String.Format("{0:T}: {1}", timestamp, logMessage));
+        System.Diagnostics.Debug.WriteLine(String.Format("{0:T}: {1}", System.DateTime.Now, logMessage));
     }
 }
 class DynamicTimer : System.Windows.Forms.Timer
