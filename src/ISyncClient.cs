@@ -10,7 +10,7 @@ public interface ISyncClient
         /// Value 15 sets bits beyond file and output window, so test flags with masks.
         /// </summary>
         LogToAllDestinations = 15
-    };
+    }
 
     List<string> GetSourceControlledFolders();
     void LogAction(string msg, LogActionDestination logDestination);

@@ -20,4 +20,4 @@ public interface ISyncWorker
     event CheckInFinishedHandler CheckInFinished;
     event WorkerStoppedHandler WorkerStopped;
     event ConnectionErrorHandler ConnectionErrorOccurred;
-};
+}

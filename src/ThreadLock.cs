@@ -15,10 +15,6 @@ class ThreadLock : IDisposable
         Monitor.Enter(m_pObject);
     }
 
-    private ThreadLock(ThreadLock other)
-    {
-    }
-
     void Exit()
     {
         Monitor.Exit(m_pObject);
@@ -37,4 +33,4 @@ class ThreadLock : IDisposable
         GC.SuppressFinalize(this);
     }
     #endregion
-};
+}

@@ -1,9 +1,5 @@
 #define DEBUG
 using System;
-using System.Diagnostics;
-using System.Runtime.ConstrainedExecution;
-using System.Runtime.CompilerServices;
-using System.IO;
 
 class Program {
     internal static void OnMainFormClosed(object sender, System.Windows.Forms.FormClosedEventArgs e) {
